@@ -79,6 +79,7 @@ namespace NEXUS_Downlink_Software
         //シリアル受信処理
         private void SERIAL_RECEIVE(string text)
         {
+            LOG_TEXT += text;
             text = text.Replace(" ", "");
             for (int i=0; text.Length > i; i++) PACKET_BOX.AppendText(text[i].ToString());
             PACKET_BOX.ScrollToEnd();
