@@ -101,25 +101,27 @@ namespace NEXUS_Downlink_Software
         {
             if (PACKET_BOX.Text.EndsWith(CALL_SIGN.Substring(1)))
             {
-                HISTORY_BOX.AppendText(PACKET_BOX.Text.Substring(0, PACKET_BOX.Text.Length - CALL_SIGN.Length));
-                if (PACKET_BOX.Text.Length != CALL_SIGN.Length)
+                int SIGN_LENGTH = PACKET_BOX.Text.EndsWith(CALL_SIGN) ? CALL_SIGN.Length : CALL_SIGN.Length - 1;//先頭の1文字が欠けた場合は残りの長さで切り出す
+                HISTORY_BOX.AppendText(PACKET_BOX.Text.Substring(0, PACKET_BOX.Text.Length - SIGN_LENGTH));
+                if (PACKET_BOX.Text.Length != SIGN_LENGTH)
                 {
                     HISTORY_BOX.AppendText("\r\n");
                     RCV_PACKET++;
                     PACKET_NUM.Text = RCV_PACKET.ToString();
                 }
                 HISTORY_BOX.ScrollToEnd();
-                PACKET_BOX.Text = PACKET_BOX.Text.Substring(PACKET_BOX.Text.Length - CALL_SIGN.Length);
+                PACKET_BOX.Text = PACKET_BOX.Text.Substring(PACKET_BOX.Text.Length - SIGN_LENGTH);
             }            
             else if (PACKET_BOX.Text.EndsWith(ULOK_SIGN.Substring(1)))
             {
-                HISTORY_BOX.AppendText(PACKET_BOX.Text.Substring(0, PACKET_BOX.Text.Length - ULOK_SIGN.Length));
-                if (PACKET_BOX.Text.Length != ULOK_SIGN.Length)
+                int SIGN_LENGTH = PACKET_BOX.Text.EndsWith(ULOK_SIGN) ? ULOK_SIGN.Length : ULOK_SIGN.Length - 1;//先頭の1文字が欠けた場合は残りの長さで切り出す
+                HISTORY_BOX.AppendText(PACKET_BOX.Text.Substring(0, PACKET_BOX.Text.Length - SIGN_LENGTH));
+                if (PACKET_BOX.Text.Length != SIGN_LENGTH)
                 {
                     HISTORY_BOX.AppendText("\r\n");
                 }
                 HISTORY_BOX.ScrollToEnd();
-                PACKET_BOX.Text = PACKET_BOX.Text.Substring(PACKET_BOX.Text.Length - ULOK_SIGN.Length);
+                PACKET_BOX.Text = PACKET_BOX.Text.Substring(PACKET_BOX.Text.Length - SIGN_LENGTH);
             }
         }
 
