@@ -204,7 +204,7 @@ namespace NEXUS_Downlink_Software
                 {
 
                     byte[] buf = new byte[serial.BytesToRead];
-                    int readCount = serial.Read(buf, 0, buf.GetLength(0));
+                    serial.Read(buf, 0, buf.GetLength(0));
 
                     recieved_data = BitConverter.ToString(buf).Replace("-", " ") + " ";
                 }
@@ -654,8 +654,7 @@ namespace NEXUS_Downlink_Software
         private void Initialize_SetupFile()
         {
             string Dir_Path = Directory.GetCurrentDirectory();
-            string targetDirectory = Dir_Path;
-            string fileName = Path.Combine(targetDirectory, "Setup_DL.xml");
+            string fileName = Path.Combine(Dir_Path, "Setup_DL.xml");
             XElement xelem = new XElement("Setup_Data",
                 new XElement("COM", "COM11"),
                 new XElement("BaudRate",
@@ -777,8 +776,7 @@ namespace NEXUS_Downlink_Software
         private void SAVE_SETUP()
         {
             string Dir_Path = Directory.GetCurrentDirectory();
-            string targetDirectory = Dir_Path;
-            string fileName = Path.Combine(targetDirectory, "Setup_DL.xml");
+            string fileName = Path.Combine(Dir_Path, "Setup_DL.xml");
             XElement xelem = new XElement("Setup_Data",
                 new XElement("COM", SAVED_COM),
                 new XElement("BaudRate",

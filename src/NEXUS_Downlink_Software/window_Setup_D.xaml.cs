@@ -235,8 +235,7 @@ namespace NEXUS_Downlink_Software
 		// Setup_DLファイル 作成
 		private void Initialise_Setup()
 		{
-			string filePass = Directory.GetCurrentDirectory();
-			string path = filePass;
+			string path = Directory.GetCurrentDirectory();
 			string writePath = System.IO.Path.Combine(path, "Setup_DL.xml");
 
 			// XMLファイルを保存する
