@@ -242,29 +242,29 @@ namespace NEXUS_Downlink_Software
                         XmlNodeList parity = xmld.SelectNodes("Setup_Data/Parity/SavedParity");
                         foreach (XmlNode node in parity)
                         {
-                            if (node.InnerText.ToString() == "none") serial.Parity = Parity.None;
-                            else if (node.InnerText.ToString() == "odd") serial.Parity = Parity.Odd;
-                            else if (node.InnerText.ToString() == "even") serial.Parity = Parity.Even;
-                            else if (node.InnerText.ToString() == "mark") serial.Parity = Parity.Mark;
-                            else if (node.InnerText.ToString() == "space") serial.Parity = Parity.Space;
+                            if (node.InnerText == "none") serial.Parity = Parity.None;
+                            else if (node.InnerText == "odd") serial.Parity = Parity.Odd;
+                            else if (node.InnerText == "even") serial.Parity = Parity.Even;
+                            else if (node.InnerText == "mark") serial.Parity = Parity.Mark;
+                            else if (node.InnerText == "space") serial.Parity = Parity.Space;
                             else serial.Parity = Parity.None;
                         }
                         XmlNodeList stopbits = xmld.SelectNodes("Setup_Data/StopBits/SavedStopBits");
                         foreach (XmlNode node in stopbits)
                         {
-                            if (node.InnerText.ToString() == "none") serial.StopBits = StopBits.None;
-                            else if (node.InnerText.ToString() == "1") serial.StopBits = StopBits.One;
-                            else if (node.InnerText.ToString() == "1.5") serial.StopBits = StopBits.OnePointFive;
-                            else if (node.InnerText.ToString() == "2") serial.StopBits = StopBits.Two;
+                            if (node.InnerText == "none") serial.StopBits = StopBits.None;
+                            else if (node.InnerText == "1") serial.StopBits = StopBits.One;
+                            else if (node.InnerText == "1.5") serial.StopBits = StopBits.OnePointFive;
+                            else if (node.InnerText == "2") serial.StopBits = StopBits.Two;
                             else serial.StopBits = StopBits.One;
                         }
                         XmlNodeList flow = xmld.SelectNodes("Setup_Data/Flow/SavedFlow");
                         foreach (XmlNode node in flow)
                         {
-                            if (node.InnerText.ToString() == "none") serial.Handshake = Handshake.None;
-                            else if (node.InnerText.ToString() == "Xon/Xoff") serial.Handshake = Handshake.XOnXOff;
-                            else if (node.InnerText.ToString() == "hardware") serial.Handshake = Handshake.RequestToSend;
-                            else if (node.InnerText.ToString() == "Xon/Xoff + hardware") serial.Handshake = Handshake.RequestToSendXOnXOff;
+                            if (node.InnerText == "none") serial.Handshake = Handshake.None;
+                            else if (node.InnerText == "Xon/Xoff") serial.Handshake = Handshake.XOnXOff;
+                            else if (node.InnerText == "hardware") serial.Handshake = Handshake.RequestToSend;
+                            else if (node.InnerText == "Xon/Xoff + hardware") serial.Handshake = Handshake.RequestToSendXOnXOff;
                             else serial.Handshake = Handshake.RequestToSend;
                         }
                         serial.Open();
