@@ -615,7 +615,7 @@ namespace NEXUS_Downlink_Software
                     {
                         if(LOG_TEXT != null)
                         {
-                            LOG_TEXT = LOG_TEXT.Replace("JS1YAV", Environment.NewLine + "JS1YAV");
+                            LOG_TEXT = LOG_TEXT.Replace(CALL_SIGN, Environment.NewLine + CALL_SIGN);
                             LOG_TEXT = LOG_TEXT.Replace("  ", " ");
                         }
                         FolderName();
